@@ -54,7 +54,8 @@ namespace PersistDemo.Tests
 				for (DateTime dtEnd = DateTime.Now.AddMinutes(3); ; Thread.Sleep(1000))
 				{
 					try { if (client.GetAsync(sUrl).Result.StatusCode == HttpStatusCode.OK) break; }
-					catch (AggregateException) { if (DateTime.Now > dtEnd || process.HasExited) throw; }
+					catch (AggregateException) {}
+					if (DateTime.Now > dtEnd || process.HasExited) throw new InvalidOperationException("./start did not serve " + sUrl);
 				}
 			}
 		}
