@@ -70,7 +70,9 @@ namespace PersistDemo
 			int nElapsed = 0;
 			DateTime dtNow = DateTime.Now;
 
-			if (IsPostBack) 
+			// A postback on a new session (the old one timed out) had nothing restored, so it
+			// starts over with the defaults, as PagePersister.PersistPage treats it.
+			if (IsPostBack && !Session.IsNewSession) 
 			{															// action on page refetch
 				bDebugOutput = CbxDebug.Checked;						// show/don't show debug information
 				sSubcategoryLast = TbxSubcategory.Text;
@@ -470,14 +472,13 @@ namespace PersistDemo
 
 										if (page == null) throw new PagePersistException("missing page object reference for instance field");
 										object objValue = null;					// value to store/retrieve
-										// On restore objValue stays null, so the session slot is
-										// cleared after its value is copied into the field. It is
-										// filled again when Save runs after the handler.
+										// On restore the session slot keeps its value, so a request
+										// that fails before Save runs loses nothing.
 										if (bSave) objValue = finfo.GetValue(page);	// get field value from page
 										else finfo.SetValue(page, page.Session[sVarName]);
 
-										// Writes the value back on save, or null on restore.
-										page.Session[sVarName] = objValue;		// place new value in variable
+										// Writes the value back on save only.
+										if (bSave) page.Session[sVarName] = objValue;		// place new value in variable
 										break;
 
 										#endregion

@@ -131,5 +131,16 @@ namespace PersistDemo.Tests
 			Assert.Equal("", Value(sHtml, "TbxCategory"));
 			Assert.DoesNotContain("Persistence Failure!", sHtml);
 		}
+
+		[Fact]
+		public async Task PostbackOnNewSessionStartsOver()
+		{
+			// Posted without the session cookie of the visit that served it, as after a timeout.
+			string sHtml = await new HttpClient().GetStringAsync(server.sUrl);
+			sHtml = await Submit(sHtml, "Birds", "Owls");
+			Assert.Equal("1", Value(sHtml, "TbxVisit"));
+			Assert.Equal("Initial Category", Value(sHtml, "TbxCategory"));
+			Assert.DoesNotContain("Persistence Failure!", sHtml);
+		}
 	}
 }
