@@ -568,12 +568,12 @@ namespace PersistDemo
 			// True for a new session or any non-POST request. Restore therefore runs only on a
 			// postback within an existing session. A first GET keeps the field initializers, and
 			// Page_Load's non-postback branch sets the defaults.
-			bool bPost = (app.Session.IsNewSession || sAction != "POST");			// flag for posting any data
+			bool bFirstLoad = (app.Session.IsNewSession || sAction != "POST");		// flag for a first load of the page
 
 			if (bRestore) 
 			{														// handle persistence/restore control
 				// Runs before the page handler, so Page_Load sees the restored values.
-				if (!bPost) peri.Restore();											// restore data only on generation
+				if (!bFirstLoad) peri.Restore();										// restore data only on a postback
 			}
 			else peri.Save();
 		}
