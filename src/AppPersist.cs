@@ -84,8 +84,7 @@ namespace PersistDemo
 			}
 			else 
 			{															// restore page defaults
-				string [] arrayInit = {"First","Second","Third","Fourth"};
-				arrayString = arrayInit;								// allocate initial array
+				arrayString = new string [] {"First","Second","Third","Fourth"};	// allocate initial array
 				dtLast = dtNow;
 				TbxSubcategory.Text = sSubcategoryLast;					// restore GUI
 				TbxCategory.Text = sCategoryLast;						//  to session values
@@ -348,13 +347,11 @@ namespace PersistDemo
 
 			System.Type [] rgtype = assm.GetExportedTypes();
 			System.Type typePage = typeof(Page);
-			System.Type typeReturn;
 			foreach (System.Type type in rgtype) 
 			{
-				typeReturn = type.BaseType;
 				// Only exported types whose direct base is Page are restored. Types deriving from
 				// Page through another class are skipped.
-				if (typePage == typeReturn) RestoreStatic(app,type);
+				if (typePage == type.BaseType) RestoreStatic(app,type);
 			}
 		}
 
@@ -443,7 +440,6 @@ namespace PersistDemo
 				System.Reflection.MemberInfo [] rgmembers = type.GetMembers(bindFlags);
 				// VarName(finfo, penum) uses type.Name, so keys depend on the class name. Renaming
 				// the class orphans stored values.
-				string sType = type.Name;
 				for (int i=0; i<rgmembers.Length; i++) 
 				{
 					System.Reflection.MemberInfo mi = rgmembers[i];
@@ -585,13 +581,11 @@ namespace PersistDemo
 
 		public static void SessionEnd(HttpSessionState session) 
 		{
-			string sVar;															// session variable name
 			foreach (string sKey in session.Keys) 
 			{
-				sVar = sKey;
 				// Only keys that begin with the persistence prefix are considered.
-				if (sVar.IndexOf(sPrefixSession,0) != 0) continue;					// test for beginning of string
-				object objSession = session[sVar];
+				if (sKey.IndexOf(sPrefixSession,0) != 0) continue;					// test for beginning of string
+				object objSession = session[sKey];
 				try 
 				{
 					// Values that are not IDisposable, or are null, throw here; the empty catch
