@@ -415,9 +415,8 @@ namespace PersistDemo
 
 		public static void SetPageField(HttpSessionState session, string sPageTypeName, string sVarName, object objValue) 
 		{
-			// Because both prefixes are "$persist", this key equals the one Action reads for a
-			// session field of the same name.
-			string sVar = VarName(sPageTypeName,sVarName,PagePersistEnum.ePersistApplication);	// get persistence variable name
+			// Gives the same key Action reads for a session field of the same name.
+			string sVar = VarName(sPageTypeName,sVarName,PagePersistEnum.ePersistSession);		// get persistence variable name
 			session[sVar] = objValue;															// set value
 		}
 
@@ -622,10 +621,10 @@ namespace PersistDemo
 			switch (penum) 
 			{
 				case PagePersistEnum.ePersistSession:
-					sPrefix = sPrefixApplication;
+					sPrefix = sPrefixSession;
 					break;
 				case PagePersistEnum.ePersistApplication:
-					sPrefix = sPrefixSession;
+					sPrefix = sPrefixApplication;
 					break;
 				case PagePersistEnum.ePersistWebConfig:
 					break;
