@@ -466,14 +466,10 @@ namespace PersistDemo
 										if (!bInstance) break;					// only process non-static field information
 
 										if (page == null) throw new PagePersistException("missing page object reference for instance field");
-										object objValue = null;					// value to store/retrieve
 										// On restore the session slot keeps its value, so a request
 										// that fails before Save runs loses nothing.
-										if (bSave) objValue = finfo.GetValue(page);	// get field value from page
+										if (bSave) page.Session[sVarName] = finfo.GetValue(page);	// place field value in variable
 										else finfo.SetValue(page, page.Session[sVarName]);
-
-										// Writes the value back on save only.
-										if (bSave) page.Session[sVarName] = objValue;		// place new value in variable
 										break;
 
 										#endregion
